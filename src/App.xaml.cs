@@ -1,0 +1,6 @@
+namespace VBB_Tester
+{
+    public partial class App
+    {
+    }
+}

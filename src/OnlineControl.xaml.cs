@@ -1,0 +1,27 @@
+namespace VBB_Tester
+{
+    #region Using Directives
+
+    using System.Windows.Controls;
+
+    #endregion
+
+    /// <summary>
+    /// Interaction logic for OnlineControl.xaml.
+    /// </summary>
+    public partial class OnlineControl : UserControl
+    {
+        #region Constructors and Destructors
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="OnlineControl"/> class.
+        /// </summary>
+        public OnlineControl()
+        {
+            // The XAML holds only an empty Grid, so this control shows nothing.
+            this.InitializeComponent();
+        }
+
+        #endregion
+    }
+}
