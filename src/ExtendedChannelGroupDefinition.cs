@@ -7,8 +7,8 @@ using System.Windows;
 using System.Windows.Input;
 using Racelogic.Core.Win;
 using Racelogic.DataSource;
-using Racelogic.FileRoutines.RacelogicDataFile;
-using Racelogic.FileRoutines.RacelogicDataFile.VbbFile;
+using static Racelogic.FileRoutines.RacelogicDataFile;
+using static Racelogic.FileRoutines.RacelogicDataFile.VbbFile;
 
 namespace VBB_Tester
 {
