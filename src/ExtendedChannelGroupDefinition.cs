@@ -14,7 +14,8 @@ namespace VBB_Tester
 {
     public class ExtendedChannelGroupDefinition : INotifyPropertyChanged
     {
-        public readonly ChannelGroupDefinition ChannelGroup;
+        // A property, not a field, so the view can bind to it.
+        public ChannelGroupDefinition ChannelGroup { get; }
         public readonly VbbFile VbbFile;
         private List<ChannelInformationDefinition> MinMaxChannels = new List<ChannelInformationDefinition>();
         private bool IsBusy { get; set; } = false;

@@ -18,7 +18,7 @@ namespace VBB_Tester
         /// </summary>
         public OnlineControl()
         {
-            // The XAML holds only an empty Grid, so this control shows nothing.
+            // The XAML binds to the window's port, its selected port and its commands.
             this.InitializeComponent();
         }
 

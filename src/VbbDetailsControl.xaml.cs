@@ -18,7 +18,8 @@ namespace VBB_Tester
         /// </summary>
         public VbbDetailsControl()
         {
-            // This file fills and binds none of the three ItemsControls the XAML declares.
+            // The XAML binds BinaryDataBlockItems to the loaded file's blocks, through the
+            // window's DataContext. DictionaryItems and WavFileItems have nothing bound.
             this.InitializeComponent();
         }
 
