@@ -1367,7 +1367,7 @@ namespace VBB_Tester
 				if (!writeFullData)
 				{
 					writer?.WriteLine("day:time         : record time   : record index :    time diff           : time diff 2dp : file position (from start of data)");
-					writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {logIndex.ToString( "000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex).Item1}");
+					writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {logIndex.ToString( "000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
 				}
 				else
 				{
