@@ -1211,6 +1211,7 @@ namespace VBB_Tester
 			}
 
 			GnssTimeErrors = "GNSS Time errors : ";
+			CheckingForTimeErrors = true;
 
 			(List<(double, double)>, string, bool hasSampleTimeError) gnssErrors;
 			try
@@ -1227,6 +1228,7 @@ namespace VBB_Tester
 							.AppendLine("Error checking GNSS record times.")
 
 															.ToString(), ex);
+				CheckingForTimeErrors = false;
 				return;
 			}
 
@@ -1267,6 +1269,7 @@ namespace VBB_Tester
 			Application.Current.Dispatcher.Invoke(() => CommandManager.InvalidateRequerySuggested());
 
 			await Task.Factory.StartNew(() => ExtendedChannelGroups.ForEach(xtd => xtd.CheckSampleTimes()));
+			CheckingForTimeErrors = false;
 
 			foreach (var channelGroup in vbb.ChannelGroups)
 			{
