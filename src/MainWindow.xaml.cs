@@ -1323,8 +1323,8 @@ namespace VBB_Tester
 
 			double timeDiff = 0;
 
-			// FormatOptions is a shared singleton. The 4-decimal time format is restored at the
-			// end of the method.
+			// FormatOptions is a shared singleton, so the previous time format is restored before
+			// each return.
 			FormatOptions.Instance.Time.Format = "0.0000";
 			if (!string.IsNullOrEmpty(filename))
 			{
@@ -1336,7 +1336,7 @@ namespace VBB_Tester
 
 			var details = new List<(double, double)>();
 
-			if (group.RecordCount == 0) return (details, "", hasSampleTimeError);
+			if (group.RecordCount == 0) { FormatOptions.Instance.Time.Format = lastTimeFormat; return (details, "", hasSampleTimeError); }
 			else
 			{
 				
