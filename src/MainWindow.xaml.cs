@@ -1492,8 +1492,7 @@ namespace VBB_Tester
 			{
 				if (obj.ParsedData.Details.VBoxType == VBoxType.VBox)
 				{
-					// .Value throws when UnitType or SubType has no value.
-					if (obj.ParsedData.Details.UnitInformation.UnitType.Value == 0x3C && (obj.ParsedData.Details.UnitInformation.SubType.Value == 's' || obj.ParsedData.Details.UnitInformation.SubType.Value == 'S'))
+					if (obj.ParsedData.Details.UnitInformation.UnitType == 0x3C && (obj.ParsedData.Details.UnitInformation.SubType == 's' || obj.ParsedData.Details.UnitInformation.SubType == 'S'))
 					{
 						if (obj.ParsedData.Details.ExtraSections?.Count > 0)
 						{
@@ -1507,9 +1506,9 @@ namespace VBB_Tester
 						}
 						else error = "File does not contain EEPROM information.";
 					}
-					else error = "VBO support is only implemented for VB3i S." + Environment.NewLine + $"File is from {obj.ParsedData.Details.VBoxType}.{Environment.NewLine}Unit type = 0x{obj.ParsedData.Details.UnitInformation.UnitType.Value.ToString("X2")},   Sub type = {obj.ParsedData.Details.UnitInformation.SubType}";
+					else error = "VBO support is only implemented for VB3i S." + Environment.NewLine + $"File is from {obj.ParsedData.Details.VBoxType}.{Environment.NewLine}Unit type = 0x{obj.ParsedData.Details.UnitInformation.UnitType?.ToString("X2")},   Sub type = {obj.ParsedData.Details.UnitInformation.SubType}";
 				}
-				else error = "VBO support is only implemented for VB3i S." + Environment.NewLine + $"File is from {obj.ParsedData.Details.VBoxType}.{Environment.NewLine}Unit type = 0x{obj.ParsedData.Details.UnitInformation.UnitType.Value.ToString("X2")},   Sub type = {obj.ParsedData.Details.UnitInformation.SubType}";
+				else error = "VBO support is only implemented for VB3i S." + Environment.NewLine + $"File is from {obj.ParsedData.Details.VBoxType}.{Environment.NewLine}Unit type = 0x{obj.ParsedData.Details.UnitInformation.UnitType?.ToString("X2")},   Sub type = {obj.ParsedData.Details.UnitInformation.SubType}";
 			}
 			else error = "File does not contian valid data.";
 
