@@ -133,16 +133,16 @@ namespace VBB_Tester
 		/// <returns></returns>
 		internal static (double upper, double lower) GetOutlierBounds(List<double> values)
 		{
-			// The sorted sequence is lazy and enumerated three times. The lower half is everything
-			// before the first value equal to the median, and the upper half is everything after
-			// the run of median values. Example: 1,2,3,4,5,6,100 has median 4, halves 1,2,3 and
-			// 5,6,100 with medians 2 and 6, and IQR 4. The bounds are 12 and -4, so 100 is an
-			// outlier.
+			// The sorted sequence is lazy and enumerated three times. The lower half is every value
+			// below the median and the upper half every value above it, so an even count, whose
+			// median is often not in the list, still gives two halves. Example: 1,2,3,4,5,6,100
+			// has median 4, halves 1,2,3 and 5,6,100 with medians 2 and 6, and IQR 4. The bounds
+			// are 12 and -4, so 100 is an outlier.
 			var sorted = values.OrderBy(d => d);
 			double median = Statistics.Median(sorted);
 
-			double lowerHalf = Statistics.Median(sorted.TakeWhile(d => d != median));
-			double upperHalf = Statistics.Median(sorted.SkipWhile(d => d != median).SkipWhile(d => d == median));
+			double lowerHalf = Statistics.Median(sorted.TakeWhile(d => d < median));
+			double upperHalf = Statistics.Median(sorted.SkipWhile(d => d <= median));
 
 			double interQuartileRange = upperHalf - lowerHalf;
 
@@ -191,7 +191,7 @@ namespace VBB_Tester
 			double d = 0d;
 			for (int i = 1; i < end; i++)
 			{
-				d = PerpendicularDistance(points[i], points[1], points[end - 1]);
+				d = PerpendicularDistance(points[i], points[0], points[end]);
 				if (d > dmax)
 				{
 					index = i;
@@ -203,10 +203,11 @@ namespace VBB_Tester
 			List<LocalTangentPlane> resultList = new List<LocalTangentPlane>();
 			if (dmax > epsilon)
 			{
-				// Recursive call
-				var recResults1 = DouglasPeucker(points.Take(index).ToList(), epsilon);
+				// Recursive call. Both halves hold the splitting point, and the first half's copy
+				// of it is dropped when they are joined.
+				var recResults1 = DouglasPeucker(points.Take(index + 1).ToList(), epsilon);
 
-				var recResults2 = DouglasPeucker(points.Skip(index).Take(end - index).ToList(), epsilon);
+				var recResults2 = DouglasPeucker(points.Skip(index).Take(end - index + 1).ToList(), epsilon);
 
 				// Build the result list
 				resultList.AddRange(recResults1.Take(recResults1.Count - 1));
@@ -214,12 +215,11 @@ namespace VBB_Tester
 			}
 			else
 			{
-				// Return the points unchanged
-				resultList = points;
+				// Every point between lies within epsilon of the line, so only the first and last
+				// are kept.
+				resultList = new List<LocalTangentPlane>(points.Where((p, i) => i == 0 || i == end));
 			}
 
-			// When no point is farther than epsilon, the input list itself is returned, not a
-			// copy.
 			return resultList;
 		}
 
