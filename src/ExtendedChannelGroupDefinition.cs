@@ -100,7 +100,20 @@ namespace VBB_Tester
 
             // Ticks are 100 ns units. For example, 25,000,000 ticks is shown as 00:00:02.5000000.
             var start = DateTime.Now.Ticks;
-            var data = await VbbFile.GetChannelValueAsync(channels);
+            List<(ChannelGroupDefinition group, List<(double time, List<double> rawValue)> samples)> data;
+            try
+            {
+                data = await VbbFile.GetChannelValueAsync(channels);
+            }
+            catch (Exception ex)
+            {
+                // The channels are released so their commands work again, and the error is shown
+                // instead of being thrown out of this async void method.
+                MinMaxChannels.Clear();
+                CommandManager.InvalidateRequerySuggested();
+                MessageBox.Show($"Error reading channel values.{Environment.NewLine}{ex.Message}");
+                return;
+            }
             double[] min = new double[channels.Count];
             double[] max = new double[channels.Count];
             for (int i = 0; i < channels.Count; i++)
@@ -145,7 +158,20 @@ namespace VBB_Tester
             MinMaxChannels.Add(channelDef);
             CommandManager.InvalidateRequerySuggested();
             var start = DateTime.Now.Ticks;
-            var data = await VbbFile.GetChannelValueAsync(new List<ChannelDefinition>() { channelDef.Channel });
+            List<(ChannelGroupDefinition group, List<(double time, List<double> rawValue)> samples)> data;
+            try
+            {
+                data = await VbbFile.GetChannelValueAsync(new List<ChannelDefinition>() { channelDef.Channel });
+            }
+            catch (Exception ex)
+            {
+                // The channel is released so its command works again, and the error is shown
+                // instead of being thrown out of this async void method.
+                MinMaxChannels.Remove(channelDef);
+                CommandManager.InvalidateRequerySuggested();
+                MessageBox.Show($"Error reading {channelDef.Channel.Name}.{Environment.NewLine}{ex.Message}");
+                return;
+            }
             double min = double.MaxValue;
             double max = double.MinValue;
             data.ForEach(d =>

@@ -1037,7 +1037,20 @@ namespace VBB_Tester
 
 			long start = DateTime.Now.Ticks;
 
-			var data = await VbbFile.GetChannelValueAsync(channels);
+			List<(VbbFile.ChannelGroupDefinition group, List<(double time, List<double> rawValue)> samples)> data;
+			try
+			{
+				data = await VbbFile.GetChannelValueAsync(channels);
+			}
+			catch (Exception ex)
+			{
+				// The channels are released so their commands work again, and the error is shown
+				// instead of being thrown out of this async void method.
+				MinMaxChannels.Clear();
+				CommandManager.InvalidateRequerySuggested();
+				MessageBox.Show($"Error reading channel values.{Environment.NewLine}{ex.Message}");
+				return;
+			}
 
 			// With no records the message shows double.MaxValue and double.MinValue. Column j must
 			// line up with the order of channels requested.
@@ -1086,7 +1099,20 @@ namespace VBB_Tester
 
 			long start = DateTime.Now.Ticks;
 
-			var data = await VbbFile.GetChannelValueAsync(new List<VbbFile.ChannelDefinition>() { channelDef.Channel});
+			List<(VbbFile.ChannelGroupDefinition group, List<(double time, List<double> rawValue)> samples)> data;
+			try
+			{
+				data = await VbbFile.GetChannelValueAsync(new List<VbbFile.ChannelDefinition>() { channelDef.Channel});
+			}
+			catch (Exception ex)
+			{
+				// The channel is released so its command works again, and the error is shown
+				// instead of being thrown out of this async void method.
+				MinMaxChannels.Remove(channelDef);
+				CommandManager.InvalidateRequerySuggested();
+				MessageBox.Show($"Error reading {channelDef.Channel.Name}.{Environment.NewLine}{ex.Message}");
+				return;
+			}
 
 			double min = double.MaxValue;
 			double max = double.MinValue;
