@@ -793,7 +793,8 @@ namespace VBB_Tester
 			IsBusy = true;
 			// Clearing the file also clears the file name, GNSS results, groups, load error and
 			// cached line reference. The new file is loaded into tmp, so VbbFile stays null until
-			// loading succeeds.
+			// loading succeeds. The previous file is disposed first, as the RSF path does.
+			VbbFile?.Dispose();
 			VbbFile = null;
 			Channels = null;
 			var tmp = new VbbFile();
@@ -808,6 +809,7 @@ namespace VBB_Tester
 			}
 			catch (Exception ex)
 			{
+				tmp.Dispose();
 				IsBusy = false;
 				LoadException = ex;
 				return;
@@ -950,7 +952,7 @@ namespace VBB_Tester
 									};
 
 
-									sfd.FileName = Path.GetFileNameWithoutExtension(FileName) + " " + binaryBlock.Name.Replace("#", "");
+									sfd.FileName = Path.GetFileNameWithoutExtension(FileName) + " " + binaryBlock.Name?.Replace("#", "");
 									if (sfd.ShowDialog().Value)
 									{
 										// The extension is compared ignoring case. Any name not
