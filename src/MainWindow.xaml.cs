@@ -591,7 +591,8 @@ namespace VBB_Tester
 		public event PropertyChangedEventHandler PropertyChanged;
 
 		/// <summary>
-		/// Static, and read and written from both the UI thread and worker threads.
+		/// Static, and read and written on the UI thread only: the sample-time save, which runs on a
+		/// worker thread, changes it through the dispatcher.
 		/// </summary>
 		static List<string> FilesBeingSaved = new List<string>();
 
@@ -1155,7 +1156,17 @@ namespace VBB_Tester
 
 				var saveFileName = GetSampleTimeFileName(FileName, id);
 
-				await Task.Run(() => CheckForTimeErrors(VbbFile, VbbFile.ChannelGroups.First(g => g.Id == (int)id), saveFileName));
+				try
+				{
+					await Task.Run(() => CheckForTimeErrors(VbbFile, VbbFile.ChannelGroups.First(g => g.Id == (int)id), saveFileName));
+				}
+				catch (Exception ex)
+				{
+					// A failed save is shown as failed instead of being thrown out of this async
+					// void method.
+					MessageBox.Show("Save failed" + Environment.NewLine + saveFileName + Environment.NewLine + ex.Message);
+					return;
+				}
 
 				MessageBox.Show("Saved" + Environment.NewLine + saveFileName);
 			}
@@ -1357,9 +1368,13 @@ namespace VBB_Tester
 			if (!string.IsNullOrEmpty(filename))
 			{
 				// While the name is in FilesBeingSaved, CanSaveSampleTime disables saving to that
-				// same file. Requery is forced because this runs off the UI thread.
-				FilesBeingSaved.Add(filename);
-				Application.Current.Dispatcher.Invoke(() => CommandManager.InvalidateRequerySuggested());
+				// same file. The list is changed on the UI thread, where CanSaveSampleTime reads
+				// it, and requery is forced because this runs off the UI thread.
+				Application.Current.Dispatcher.Invoke(() =>
+				{
+					FilesBeingSaved.Add(filename);
+					CommandManager.InvalidateRequerySuggested();
+				});
 			}
 
 			var details = new List<(double, double)>();
@@ -1381,121 +1396,133 @@ namespace VBB_Tester
 
 				// With no file name the writer is null and every write below is skipped. This lets
 				// the same method run the load-time check (null file name) and the save to text.
-				TextWriter writer = string.IsNullOrEmpty(filename) ? null : new StreamWriter(filename);
+				TextWriter writer = null;
+				try
+				{
+					writer = string.IsNullOrEmpty(filename) ? null : new StreamWriter(filename);
 
-				// Keyed by rounded rate. The value holds the record where the rate was first seen,
-				// the day count (overwritten on each repeat), the record index where it was first
-				// seen, and how many times it was seen.
-				var sampleTimes = new Dictionary<double, ((long, uint), int, int, int)>();
-				double diffFromLast = 0;
-				// Throughout this method the offset passed to AtOffset is one above the record
-				// index, so record 0 is read at offset 1.
-				var lastRecord = group.AtOffset(logIndex + 1);
+					// Keyed by rounded rate. The value holds the record where the rate was first seen,
+					// the day count (overwritten on each repeat), the record index where it was first
+					// seen, and how many times it was seen.
+					var sampleTimes = new Dictionary<double, ((long, uint), int, int, int)>();
+					double diffFromLast = 0;
+					// Throughout this method the offset passed to AtOffset is one above the record
+					// index, so record 0 is read at offset 1.
+					var lastRecord = group.AtOffset(logIndex + 1);
 					
-				int dayCount = group.GetDayCount(lastRecord.Item1);
-				double lastSampleTime = Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(lastRecord, dayCount);
-
-				if (!writeFullData)
-				{
-					writer?.WriteLine("day:time         : record time   : record index :    time diff           : time diff 2dp : file position (from start of data)");
-					writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {logIndex.ToString( "000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
-				}
-				else
-				{
-					writer?.WriteLine("day:time         : record time");
-					writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2}");
-				}
-
-				bool hasDaysOver255 = false;
-				while (++logIndex < group.RecordCount)
-				{
-					lastRecord = group.AtOffset(logIndex + 1);
-					// 60 * 60 * 24 * 10000 = 864,000,000, one day counted in ten-thousandths of a
-					// second. A record time at or above this means the times did not wrap at
-					// midnight.
-					if(!hasDaysOver255 && lastRecord.Item2 >= 60 * 60 * 24 * 10000)
-					{
-						hasDaysOver255 = true;
-					}
-
-					dayCount = group.GetDayCount(lastRecord.Item1);
-					var thisSampleTime = Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(lastRecord, dayCount);
-
-					// Rate in Hz from the gap to the previous sample, e.g. samples 0.1 s apart
-					// give 1 / 0.1 = 10 Hz. Equal times give positive infinity and a step
-					// backwards gives a negative rate; both become their own keys in sampleTimes.
-					diffFromLast = 1 / (thisSampleTime - lastSampleTime);
+					int dayCount = group.GetDayCount(lastRecord.Item1);
+					double lastSampleTime = Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(lastRecord, dayCount);
 
 					if (!writeFullData)
 					{
-						writer?.WriteLine($"{new TimeSeconds(thisSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {(logIndex).ToString("000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
+						writer?.WriteLine("day:time         : record time   : record index :    time diff           : time diff 2dp : file position (from start of data)");
+						writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {logIndex.ToString( "000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
 					}
 					else
 					{
-						writer?.WriteLine($"{new TimeSeconds(thisSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2}");
+						writer?.WriteLine("day:time         : record time");
+						writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2}");
 					}
 
-					if (thisSampleTime <= lastSampleTime)
+					bool hasDaysOver255 = false;
+					while (++logIndex < group.RecordCount)
 					{
-						// A backward step is listed only if the previous time plus the last
-						// forward step is still before 86400 s. Example: last = 86399.9 s with a
-						// 0.1 s step gives 86400.0, which is not less, so a step back across
-						// midnight is not reported.
-						if (lastSampleTime + timeDiff < 60 * 60 * 24)
+						lastRecord = group.AtOffset(logIndex + 1);
+						// 60 * 60 * 24 * 10000 = 864,000,000, one day counted in ten-thousandths of a
+						// second. A record time at or above this means the times did not wrap at
+						// midnight.
+						if(!hasDaysOver255 && lastRecord.Item2 >= 60 * 60 * 24 * 10000)
 						{
-							details.Add((lastSampleTime, thisSampleTime));
+							hasDaysOver255 = true;
+						}
+
+						dayCount = group.GetDayCount(lastRecord.Item1);
+						var thisSampleTime = Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(lastRecord, dayCount);
+
+						// Rate in Hz from the gap to the previous sample, e.g. samples 0.1 s apart
+						// give 1 / 0.1 = 10 Hz. Equal times give positive infinity and a step
+						// backwards gives a negative rate; both become their own keys in sampleTimes.
+						diffFromLast = 1 / (thisSampleTime - lastSampleTime);
+
+						if (!writeFullData)
+						{
+							writer?.WriteLine($"{new TimeSeconds(thisSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {(logIndex).ToString("000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
+						}
+						else
+						{
+							writer?.WriteLine($"{new TimeSeconds(thisSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2}");
+						}
+
+						if (thisSampleTime <= lastSampleTime)
+						{
+							// A backward step is listed only if the previous time plus the last
+							// forward step is still before 86400 s. Example: last = 86399.9 s with a
+							// 0.1 s step gives 86400.0, which is not less, so a step back across
+							// midnight is not reported.
+							if (lastSampleTime + timeDiff < 60 * 60 * 24)
+							{
+								details.Add((lastSampleTime, thisSampleTime));
+							}
+						}
+						else timeDiff = Math.Round(thisSampleTime - lastSampleTime, 3);
+
+						// Rounded to 3 decimals so small jitter shares a key, e.g. a gap of 0.1000001
+						// s gives 9.99999 Hz, stored as 10.000.
+						diffFromLast = Math.Round(diffFromLast, 3);
+						if (sampleTimes.ContainsKey(diffFromLast))
+							sampleTimes[diffFromLast] = (sampleTimes[diffFromLast].Item1, dayCount, sampleTimes[diffFromLast].Item3, sampleTimes[diffFromLast].Item4 + 1);
+						else
+						{
+							sampleTimes.Add(diffFromLast, ((group.AtOffset(logIndex + 1), dayCount, logIndex, 1)));
+						}
+
+						lastSampleTime = thisSampleTime;
+
+					}
+
+					var sb = new StringBuilder();
+
+					if (hasDaysOver255)
+					{
+						sb.AppendLine("Record times do not reset at midnight.");
+					}
+
+					// A single distinct rate is the only case treated as clean. Any second key,
+					// including the infinite or negative ones from repeated or backward times, sets
+					// hasSampleTimeError.
+					if (sampleTimes.Count == 1)
+					{
+						sb.AppendLine($"All sample were at a rate of {sampleTimes.First().Key} Hz.");
+					}
+					else
+					{
+						hasSampleTimeError = true;
+						foreach (var s in sampleTimes)
+						{
+							sb.AppendLine($"{s.Value.Item4} sample{(s.Value.Item4 > 1 ? "s" : "")} at a rate of {s.Key} Hz.  First seen at time {s.Value.Item1.Item2} day {s.Value.Item2} ({new TimeSeconds(Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(s.Value.Item1, group.GetDayCount(s.Value.Item1.Item1))).ToString(TimeUnit.Seconds)}), record {s.Value.Item3}, {vbb.StartOfData + s.Value.Item1.Item1} bytes into file.");
 						}
 					}
-					else timeDiff = Math.Round(thisSampleTime - lastSampleTime, 3);
 
-					// Rounded to 3 decimals so small jitter shares a key, e.g. a gap of 0.1000001
-					// s gives 9.99999 Hz, stored as 10.000.
-					diffFromLast = Math.Round(diffFromLast, 3);
-					if (sampleTimes.ContainsKey(diffFromLast))
-						sampleTimes[diffFromLast] = (sampleTimes[diffFromLast].Item1, dayCount, sampleTimes[diffFromLast].Item3, sampleTimes[diffFromLast].Item4 + 1);
-					else
+					return (details, sb.ToString(), hasSampleTimeError);
+				}
+				finally
+				{
+					// Also when creating the file or reading a record throws, so the file is not
+					// left open, saving to it is not left disabled and the shared time format is
+					// not left changed.
+					writer?.Dispose();
+
+					if (!string.IsNullOrEmpty(filename))
 					{
-						sampleTimes.Add(diffFromLast, ((group.AtOffset(logIndex + 1), dayCount, logIndex, 1)));
+						Application.Current.Dispatcher.Invoke(() =>
+						{
+							FilesBeingSaved.Remove(filename);
+							CommandManager.InvalidateRequerySuggested();
+						});
 					}
 
-					lastSampleTime = thisSampleTime;
-
+					FormatOptions.Instance.Time.Format = lastTimeFormat;
 				}
-
-                writer?.Dispose();
-
-				if (!string.IsNullOrEmpty(filename))
-				{
-					FilesBeingSaved.Remove(filename);
-					Application.Current.Dispatcher.Invoke(() => CommandManager.InvalidateRequerySuggested());
-				}
-
-				var sb = new StringBuilder();
-
-				if (hasDaysOver255)
-				{
-					sb.AppendLine("Record times do not reset at midnight.");
-				}
-
-				// A single distinct rate is the only case treated as clean. Any second key,
-				// including the infinite or negative ones from repeated or backward times, sets
-				// hasSampleTimeError.
-				if (sampleTimes.Count == 1)
-				{
-					sb.AppendLine($"All sample were at a rate of {sampleTimes.First().Key} Hz.");
-				}
-				else
-				{
-					hasSampleTimeError = true;
-					foreach (var s in sampleTimes)
-					{
-						sb.AppendLine($"{s.Value.Item4} sample{(s.Value.Item4 > 1 ? "s" : "")} at a rate of {s.Key} Hz.  First seen at time {s.Value.Item1.Item2} day {s.Value.Item2} ({new TimeSeconds(Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(s.Value.Item1, group.GetDayCount(s.Value.Item1.Item1))).ToString(TimeUnit.Seconds)}), record {s.Value.Item3}, {vbb.StartOfData + s.Value.Item1.Item1} bytes into file.");
-					}
-				}
-
-				FormatOptions.Instance.Time.Format = lastTimeFormat;
-
-				return (details, sb.ToString(), hasSampleTimeError);
 			}
 		}
 
