@@ -600,8 +600,8 @@ namespace VBB_Tester
 
 		public MainWindow()
 		{
-			LoadFile = new RacelogicCommand(ExexcuteLoadFile, CanLoadFile);
-			SaveRecordsInOrder = new RacelogicCommand(ExexcuteSaveRecordsInOrder, CanSaveRecordsInOrder);
+			LoadFile = new RacelogicCommand(ExecuteLoadFile, CanLoadFile);
+			SaveRecordsInOrder = new RacelogicCommand(ExecuteSaveRecordsInOrder, CanSaveRecordsInOrder);
 			SaveSampleTime = new RacelogicCommand(ExecuteSaveSampleTime, CanSaveSampleTime);
 			GetMinMax = new RacelogicCommand(ExecuteGetMinMax, CanGetMinMax);
 			GetBinaryData = new RacelogicCommand(ExecuteGetBinaryData, CanGetBinaryData);
@@ -614,11 +614,11 @@ namespace VBB_Tester
 
 			InitializeComponent();
 
-			var vesrionAttribute = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false);
-			if (vesrionAttribute.Length > 0)
+			var versionAttribute = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false);
+			if (versionAttribute.Length > 0)
 			{
 				// Version(string) needs two to four numeric parts and throws otherwise.
-				var version = new Version(((AssemblyFileVersionAttribute)vesrionAttribute[0]).Version);
+				var version = new Version(((AssemblyFileVersionAttribute)versionAttribute[0]).Version);
 
 				Title = $"VBB Tester  {version.Major}.{version.Minor}.{version.Build}";
 			}
@@ -689,7 +689,7 @@ namespace VBB_Tester
 		/// Loads the selected data file
 		/// </summary>
 		/// <param name="param"></param>
-		private async void ExexcuteLoadFile(object param)
+		private async void ExecuteLoadFile(object param)
 		{
 			var ofd = new OpenFileDialog()
 			{
@@ -1172,7 +1172,7 @@ namespace VBB_Tester
 			}
 		}
 
-		private async void ExexcuteSaveRecordsInOrder(object param)
+		private async void ExecuteSaveRecordsInOrder(object param)
 		{
 
 			string oldFormat = FormatOptions.Instance.Time.Format;
