@@ -51,7 +51,7 @@ namespace VBB_Tester
 		/// </summary>
 		private void SaveExtraSmoothLineData(string fileName, Geodetic lineReference, List<LocalTangentPlane> newData)
 		{
-			var smoothData = RemoveOutliers2(newData, 2);
+			var smoothData = ThinToMinimumDistance(newData, 2);
 
 			VBoxConfigurationFiles.SaveDownSampledLane(lineReference, smoothData, Path.ChangeExtension(fileName, ".TwoMetres.VBC"));
 
@@ -75,7 +75,7 @@ namespace VBB_Tester
 		/// kept point, not from its raw neighbour. With 2 m spacing, points at 0, 1, 2.5 and 3 m
 		/// keep 0 and 2.5. An empty list throws at data[0].
 		/// </summary>
-		private static List<LocalTangentPlane> RemoveOutliers2(List<LocalTangentPlane> data, double minimumDistance)
+		private static List<LocalTangentPlane> ThinToMinimumDistance(List<LocalTangentPlane> data, double minimumDistance)
 		{
 			int i = 1;
 			var result = new List<LocalTangentPlane>();
@@ -106,10 +106,10 @@ namespace VBB_Tester
 		{
 			var flaggedData = data.Select(d => (d, false)).ToList();
 
-			int changeat = flaggedData.Count / 100;
+			int windowSize = flaggedData.Count / 100;
 			for (int i = 0; i < flaggedData.Count; i++)
 			{
-				var next = flaggedData.Skip(i).Take((i + changeat) < flaggedData.Count ? changeat : flaggedData.Count - i).ToList();
+				var next = flaggedData.Skip(i).Take((i + windowSize) < flaggedData.Count ? windowSize : flaggedData.Count - i).ToList();
 
 				var eastBounds = GetOutlierBounds(next.Select(d => d.Item1.East).ToList());
 				var northBounds = GetOutlierBounds(next.Select(d => d.Item1.North).ToList());
@@ -1213,7 +1213,7 @@ namespace VBB_Tester
 			Channels = null;
 			// VbbFile is set before FileName, and the save commands need both.
 			VbbFile = vbb;
-			var fileDetails = vbb.GetStartAndEndTimeIncludingDayCount();
+			var startAndEndTime = vbb.GetStartAndEndTimeIncludingDayCount();
 
 			FileName = filename;
 
@@ -1225,8 +1225,8 @@ namespace VBB_Tester
 					.Append(Path.GetFileName(filename) + " :  ")
 					.AppendLine($"Log Rate = {vbb.Details.LogRateHz}Hz")
 					.AppendLine("Creation Date = " + vbb.Details.CreationDateTime)
-					.Append("Start time = " + new TimeSeconds(fileDetails.Item1).ToString(TimeUnit.Seconds) + "    ")
-					.AppendLine("End time = " + new TimeSeconds(fileDetails.Item2).ToString(TimeUnit.Seconds))
+					.Append("Start time = " + new TimeSeconds(startAndEndTime.Item1).ToString(TimeUnit.Seconds) + "    ")
+					.AppendLine("End time = " + new TimeSeconds(startAndEndTime.Item2).ToString(TimeUnit.Seconds))
 					.AppendLine("UnitInfo = " + (VbbFile.Details.UnitInformation != null && VbbFile.Details.UnitInformation.UnitType.HasValue && VbbFile.Details.UnitInformation.SubType.HasValue ? GetUnitDictionaryInformation() : "Required dictionaries not in file"))
 					.AppendLine("Serial Number = " + (VbbFile.Details.UnitInformation != null && VbbFile.Details.UnitInformation.SerialNumber.HasValue ? VbbFile.Details.UnitInformation.SerialNumber.Value.ToString() : "Not available"))
 					.AppendLine($"Line count = {VbbFile.Details.LineCount}")
@@ -1241,8 +1241,8 @@ namespace VBB_Tester
 							.AppendLine(filename ?? "")
 							.AppendLine("Error in file details")
 							.AppendLine($"Log Rate = {vbb.Details.LogRateHz}Hz")
-							.AppendLine($"Start time = {fileDetails.Item1}")
-							.AppendLine($"End time = {fileDetails.Item2}")
+							.AppendLine($"Start time = {startAndEndTime.Item1}")
+							.AppendLine($"End time = {startAndEndTime.Item2}")
 
 
 															.ToString(), ex); 
@@ -1388,11 +1388,11 @@ namespace VBB_Tester
 
 				int logIndex = 0;
 
-				bool writeFullData = false;
+				bool writeCondensedData = false;
 				// Only for one specific Windows user name does a save ask this question. Answering
 				// Yes writes the two-column form.
 				if (!string.IsNullOrWhiteSpace(filename) && string.Equals(Environment.UserName, "Jamie Example"))
-					writeFullData = MessageBox.Show("Condensed file?", "Confirmation", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+					writeCondensedData = MessageBox.Show("Condensed file?", "Confirmation", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
 
 				// With no file name the writer is null and every write below is skipped. This lets
 				// the same method run the load-time check (null file name) and the save to text.
@@ -1413,7 +1413,7 @@ namespace VBB_Tester
 					int dayCount = group.GetDayCount(lastRecord.Item1);
 					double lastSampleTime = Racelogic.FileRoutines.RacelogicDataFile.VbbFile.GetSampleTime(lastRecord, dayCount);
 
-					if (!writeFullData)
+					if (!writeCondensedData)
 					{
 						writer?.WriteLine("day:time         : record time   : record index :    time diff           : time diff 2dp : file position (from start of data)");
 						writer?.WriteLine($"{new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {logIndex.ToString( "000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
@@ -1444,7 +1444,7 @@ namespace VBB_Tester
 						// backwards gives a negative rate; both become their own keys in sampleTimes.
 						diffFromLast = 1 / (thisSampleTime - lastSampleTime);
 
-						if (!writeFullData)
+						if (!writeCondensedData)
 						{
 							writer?.WriteLine($"{new TimeSeconds(thisSampleTime).ToString(TimeUnit.Seconds).PadRight(16)} : {lastRecord.Item2} : {(logIndex).ToString("000000000000")} :    {diffFromLast.ToString().PadRight(19)} : {Math.Round(diffFromLast, 2).ToString("0.00").PadRight(13)} : {group.AtOffset(logIndex + 1).Item1}");
 						}
