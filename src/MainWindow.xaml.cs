@@ -683,7 +683,7 @@ namespace VBB_Tester
 		/// </summary>
 		private bool CanSaveSampleTime(object param) => param is Racelogic.FileRoutines.RacelogicDataFile.VbbFile.RecordId id && VbbFile?.ChannelGroups.Any(cg => cg.Id == (int)id) == true && VbbFile.ChannelGroups.First(cg => cg.Id == (int)id).RecordCount > 0 && !string.IsNullOrWhiteSpace(FileName) && !FilesBeingSaved.Contains(GetSampleTimeFileName(FileName, id)) && !IsBusy && !CheckingForTimeErrors;
 
-		private bool CanSaveRecordsInOrder(object param) => VbbFile != null && !string.IsNullOrWhiteSpace(FileName) && !string.IsNullOrWhiteSpace(FileName) && !IsBusy && !CheckingForTimeErrors;
+		private bool CanSaveRecordsInOrder(object param) => VbbFile != null && !string.IsNullOrWhiteSpace(FileName) && !IsBusy && !CheckingForTimeErrors;
 
 		/// <summary>
 		/// Loads the selected data file
@@ -822,7 +822,7 @@ namespace VBB_Tester
 			byte[] data = null;
 			List<(RsfExtraData, object)> list = null;
 			// Unit type 0x3C with sub type 'S' or 's', the same match as IsVB3iS.
-			if (RacelogicSettingsFiles.Load(filename, (short)0x3C, new List<byte> { (byte)'S', (byte)'s' }, new Version(0, 0, 0), null, ref data, ref list, out string message, out bool cancelled))
+			if (RacelogicSettingsFiles.Load(filename, 0x3C, new List<byte> { (byte)'S', (byte)'s' }, new Version(0, 0, 0), null, ref data, ref list, out string message, out bool cancelled))
 			{
 				VbbFile?.Dispose();
 				VbbFile = null;
@@ -1358,7 +1358,6 @@ namespace VBB_Tester
 		{
 			bool hasSampleTimeError = false;
 			var lastTimeFormat = FormatOptions.Instance.Time.Format;
-			double lastValidTime = 0;
 
 			double timeDiff = 0;
 
@@ -1635,7 +1634,7 @@ namespace VBB_Tester
 				PercentageComplete = 0;
 				int newPercentage;
 
-				var totalGps = VbbFile.ChannelGroups.Find(cg => cg.Id == 1).RecordCount;
+				var totalGps = VbbFile.ChannelGroups.Find(cg => cg.Id == VbbFile.GpsGroupIdentifier).RecordCount;
 
 				double sampleTime = 0;
 				double lastSampleTime = 0;
@@ -1652,14 +1651,14 @@ namespace VBB_Tester
 						if (tag.ContainsKey(tagItem)) tag[tagItem]++;
 						else tag.Add(tagItem, 0);
 
-						if (tagItem == 1)
+						if (tagItem == VbbFile.GpsGroupIdentifier)
 						{
 							var group = VbbFile.ChannelGroups.First(cg => cg.Id == tagItem);
 							var dateTimeRecord = group.AtOffset(tag[tagItem] + 1);
 							lastSampleTime = VbbFile.GetSampleTime(dateTimeRecord, group.GetDayCount(dateTimeRecord.Item1));
 							writer.Write(new TimeSeconds(lastSampleTime).ToString(TimeUnit.Seconds) + " : ");
 
-							newPercentage = tag[1] * 100 / totalGps;
+							newPercentage = tag[VbbFile.GpsGroupIdentifier] * 100 / totalGps;
 							// Progress follows GPS records only and never moves backwards.
 							if (newPercentage > PercentageComplete) PercentageComplete = newPercentage;
 						}
