@@ -754,23 +754,23 @@ namespace VBB_Tester
 
 			data.ForEach(d =>
 			{
-				d.Item2?.ForEach(i =>
+				d.samples?.ForEach(i =>
 				{
 					// Only records whose first value is at least 4 are used. Values [1] and [2]
 					// are divided by 60 before FromDegrees, so they are minutes.
-					if (i.Item2[0] >= 4)
+					if (i.rawValue[0] >= 4)
 					{
 						if (!theReference.HasValue)
 						{
 							// The first qualifying record becomes the reference, so firstLtp is
 							// its own origin. Each later record overwrites lastLtp.
-							theReference = Geodetic.FromDegrees(i.Item2[1] / 60d, i.Item2[2] / 60d, i.Item2[3]);
+							theReference = Geodetic.FromDegrees(i.rawValue[1] / 60d, i.rawValue[2] / 60d, i.rawValue[3]);
 							var reference = theReference.Value;
 							firstLtp = theReference.Value.ToNed(ref reference);
 						}
 						else
 						{
-							var ltp = Geodetic.FromDegrees(i.Item2[1] / 60d, i.Item2[2] / 60d, i.Item2[3]);
+							var ltp = Geodetic.FromDegrees(i.rawValue[1] / 60d, i.rawValue[2] / 60d, i.rawValue[3]);
 							var reference = theReference.Value;
 							lastLtp = ltp.ToNed(ref reference);
 						}
@@ -1067,12 +1067,12 @@ namespace VBB_Tester
 
 			data.ForEach(d =>
 			{
-				d.Item2.ForEach(i =>
+				d.samples.ForEach(i =>
 				{
-					for (int j = 0; j < i.Item2.Count; j++)
+					for (int j = 0; j < i.rawValue.Count; j++)
 					{
-						if (i.Item2[j] < min[j]) min[j] = i.Item2[j];
-						if (i.Item2[j] > max[j]) max[j] = i.Item2[j];
+						if (i.rawValue[j] < min[j]) min[j] = i.rawValue[j];
+						if (i.rawValue[j] > max[j]) max[j] = i.rawValue[j];
 					}
 				});
 
@@ -1083,7 +1083,7 @@ namespace VBB_Tester
 			MinMaxChannels.Clear();
 			CommandManager.InvalidateRequerySuggested();
 			var sb = new StringBuilder()
-				.AppendLine($"Records checked = {data.Sum(d => d.Item2.Count)}")
+				.AppendLine($"Records checked = {data.Sum(d => d.samples.Count)}")
 				.AppendLine($"Time taken = {TimeSpan.FromTicks(end - start)}")
 				.AppendLine();
 
@@ -1121,10 +1121,10 @@ namespace VBB_Tester
 			double max = double.MinValue;
 			data.ForEach(d =>
 			{
-				d.Item2.ForEach(i =>
+				d.samples.ForEach(i =>
 				{
-					if (i.Item2[0] < min) min = i.Item2[0];
-					if (i.Item2[0] > max) max = i.Item2[0];
+					if (i.rawValue[0] < min) min = i.rawValue[0];
+					if (i.rawValue[0] > max) max = i.rawValue[0];
 
 				});
 
@@ -1135,7 +1135,7 @@ namespace VBB_Tester
 			CommandManager.InvalidateRequerySuggested();
 			var sb = new StringBuilder()
 				.AppendLine(channelDef.Channel.Name ?? "")
-				.AppendLine($"Records checked = {data.Sum(d => d.Item2.Count)}")
+				.AppendLine($"Records checked = {data.Sum(d => d.samples.Count)}")
 				.AppendLine($"Time taken = {TimeSpan.FromTicks(end - start)}")
 				.AppendLine()
 				.AppendLine($"Minimum = {min}")
