@@ -46,8 +46,8 @@ namespace VBB_Tester
         {
             try
             {
-                // A null channel is passed, and only the text part of the returned pair is kept
-                // for display.
+                // A null file name is passed, so no text file is written, and only the text part of
+                // the returned result is kept for display.
                 SampleInformation = MainWindow.CheckForTimeErrors(VbbFile, ChannelGroup, null).Item2;
             }
             catch
